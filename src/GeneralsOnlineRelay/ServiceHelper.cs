@@ -3,7 +3,7 @@ namespace GeneralsOnlineRelay
     // ServiceHelper class to manage service endpoints
     public static class ServiceHelper
     {
-        private static string m_baseEndpoint = "https://cloud.relay-service.example:9000/cloud/env:prod:token:relay/{0}";
+        private static string m_baseEndpoint = Environment.GetEnvironmentVariable("RELAY_SERVICE_ENDPOINT") ?? "https://cloud.relay-service.example:9000/cloud/env:prod:token:relay/{0}";
 
         public static string GetEndpoint(string epuri)
         {

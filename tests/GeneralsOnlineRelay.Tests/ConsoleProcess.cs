@@ -32,6 +32,25 @@ namespace GeneralsOnlineRelay.Tests
             });
         }
 
+        public static ConsoleProcess Relay(string dir, int masterPort) =>
+            new ConsoleProcess("GeneralsOnlineRelay.dll", "", dir, $"http://127.0.0.1:{masterPort}/{{0}}");
+
+        public static ConsoleProcess Master(int port, string args = "")
+        {
+            var master = new ConsoleProcess("MasterServer.dll", $"http://127.0.0.1:{port}/ {args}", AppContext.BaseDirectory, "");
+            master.Expect("listening");
+            return master;
+        }
+
+        // A folder holding a relayconf.json, as a first start leaves it.
+        public static string ConfiguredFolder(int relayPort)
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(dir, "relayconf.json"),
+                $"{{\"display_name\":\"Test Relay\",\"location\":\"Here\",\"flag\":\"us\",\"max_players\":200,\"port\":{relayPort}}}");
+            return dir;
+        }
+
         public string Output { get { lock (m_output) return m_output.ToString(); } }
 
         // Waits for the text to be printed after what earlier calls found, and returns what was

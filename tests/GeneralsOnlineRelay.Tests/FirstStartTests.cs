@@ -9,7 +9,7 @@ namespace GeneralsOnlineRelay.Tests
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
             // Nothing listens on port 1, so the connection check can't succeed.
-            using (var relay = new ConsoleProcess("GeneralsOnlineRelay.dll", "", dir, "http://127.0.0.1:1/{0}"))
+            using (var relay = ConsoleProcess.Relay(dir, 1))
             {
                 relay.Answer("Display Name", "Test Relay");
                 relay.Answer("Port (Required)", "999");
@@ -32,7 +32,7 @@ namespace GeneralsOnlineRelay.Tests
             Assert.Equal("Here", config.GetProperty("location").GetString());
             Assert.Equal("us", config.GetProperty("flag").GetString());
 
-            using (var relay = new ConsoleProcess("GeneralsOnlineRelay.dll", "", dir, "http://127.0.0.1:1/{0}"))
+            using (var relay = ConsoleProcess.Relay(dir, 1))
                 relay.Expect("Configuration file loaded");
         }
     }
