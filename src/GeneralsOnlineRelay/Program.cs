@@ -170,7 +170,7 @@ namespace GeneralsOnlineRelay
         {
             UpdateTitle(0);
 
-            while(true)
+            while(!g_bExitRequested)
             {
                 LogMessage(ELogLevel.Release, ConsoleColor.Green, "GeneralsOnline Relay server started!");
 
@@ -417,7 +417,6 @@ namespace GeneralsOnlineRelay
             {
 
                 var result = await httpClient.PutAsync(ServiceHelper.GetEndpoint("Relay"), content);
-                if (result.IsSuccessStatusCode)
                 {
                     var resultContent = await result.Content.ReadAsStringAsync();
 
@@ -459,10 +458,6 @@ namespace GeneralsOnlineRelay
                         return;
                     }
 
-                }
-                else
-                {                   
-                    return;
                 }
             }
             catch
@@ -541,7 +536,7 @@ namespace GeneralsOnlineRelay
                 ENetPeer* peer = null;
                 ENetEvent evt = new ENetEvent();
 
-                while (_running)
+                while (_running && !g_bExitRequested)
                 {
                     try
                     {

@@ -48,5 +48,17 @@ namespace GeneralsOnlineRelay.Tests
             Assert.Equal(5312, body.GetProperty("port").GetInt32());
             Assert.Equal((int)Enum.Parse<Engine.EQoSRegions>(regionID), body.GetProperty("region").GetInt32());
         }
+
+        [Fact]
+        public void RefusedRegistrationTellsTheUserAndEnds()
+        {
+            using var master = ConsoleProcess.Master(9103, "2");
+            using var relay = ConsoleProcess.Relay(ConsoleProcess.ConfiguredFolder(5313), 9103);
+            relay.Expect("Could not register relay - your executable is out of date");
+            relay.Expect("Press any key to exit...");
+            relay.Type("x");
+            Assert.True(relay.WaitForExit(10));
+            Assert.DoesNotContain("Relay is now active", relay.Output);
+        }
     }
 }
