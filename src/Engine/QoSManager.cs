@@ -133,9 +133,9 @@ namespace Engine
                                     await udpClient.SendAsync(sendBytes, sendBytes.Length);
                                     try
                                     {
-                                        // There is no timeout here, so a server that never replies
-                                        // keeps this await, and WhenAll, waiting.
-                                        UdpReceiveResult receivedResults = await udpClient.ReceiveAsync();
+                                        // A server that doesn't reply within 5 s counts as a timeout,
+                                        // as in the connection check.
+                                        UdpReceiveResult receivedResults = await udpClient.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
 
                                         long lngEnd = Environment.TickCount64;
 
@@ -146,9 +146,9 @@ namespace Engine
                                         else
                                             Program.LogMessage(Program.ELogLevel.Release, ConsoleColor.Red, "\t[QOS] QOS ERROR for region {0}", entry.Region);
                                     }
-                                    catch (SocketException)
+                                    catch (Exception ex) when (ex is SocketException || ex is TimeoutException)
                                     {
-                                        // This only handles socket errors on receive. DNS or send
+                                        // This only handles receive errors and timeouts. DNS or send
                                         // failures fault the task and are caught by the outer
                                         // catch.
                                         Program.LogMessage(Program.ELogLevel.Release, ConsoleColor.Red, "\t[QOS] Timeout for region {0}", entry.Region);

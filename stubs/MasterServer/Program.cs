@@ -1,6 +1,7 @@
 // Stand-in for the master server, which is not rebuilt here: on loopback it answers the calls the
 // relay makes (QOS, NATCheck, Relay) and echoes the QoS pings on UDP port 3075.
-// Usage: MasterServer [address, default http://127.0.0.1:9000/] [lowest relay_version accepted, default 1]
+// Usage: MasterServer [address, default http://127.0.0.1:9000/] [lowest relay_version accepted, default 1] [silent]
+// With "silent" it takes the QoS pings and never answers them.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -14,6 +15,7 @@ namespace MasterServer
         {
             string address = args.Length > 0 ? args[0] : "http://127.0.0.1:9000/";
             int minRelayVersion = args.Length > 1 ? int.Parse(args[1]) : 1;
+            bool bSilentQoS = args.Length > 2 && args[2] == "silent";
 
             // QoS echo: 7 bytes in, the same 7 back with the first two set to 0x00.
             foreach (var loopback in new[] { IPAddress.Loopback, IPAddress.IPv6Loopback })
@@ -23,7 +25,7 @@ namespace MasterServer
                 {
                     qos = new UdpClient(new IPEndPoint(loopback, 3075));
                 }
-                catch (SocketException)
+                catch (SocketException ex) when (ex.SocketErrorCode != SocketError.AddressAlreadyInUse)
                 {
                     continue; // this machine has no IPv6 loopback
                 }
@@ -33,7 +35,7 @@ namespace MasterServer
                     {
                         IPEndPoint? from = null;
                         byte[] ping = qos.Receive(ref from);
-                        if (ping.Length != 7)
+                        if (ping.Length != 7 || bSilentQoS)
                             continue;
                         ping[0] = ping[1] = 0x00;
                         qos.Send(ping, ping.Length, from);

@@ -60,5 +60,14 @@ namespace GeneralsOnlineRelay.Tests
             Assert.True(relay.WaitForExit(10));
             Assert.DoesNotContain("Relay is now active", relay.Output);
         }
+
+        [Fact]
+        public void SilentQoSServerTimesOutAndTheRelayStillRegisters()
+        {
+            using var master = ConsoleProcess.Master(9104, "1 silent");
+            using var relay = ConsoleProcess.Relay(ConsoleProcess.ConfiguredFolder(5314), 9104);
+            relay.Expect("[QOS] Timeout for region");
+            relay.Expect("Relay is now registered with the master server");
+        }
     }
 }
