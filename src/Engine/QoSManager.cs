@@ -122,7 +122,7 @@ namespace Engine
                                 IPHostEntry ipHostInfo = await Dns.GetHostEntryAsync(entry.ServerURL);
                                 // Only the first resolved address is tried. Connect on UDP just
                                 // fixes the remote endpoint, so no packet is sent here.
-                                using (var udpClient = new UdpClient())
+                                using (var udpClient = new UdpClient(ipHostInfo.AddressList[0].AddressFamily))
                                 {
                                     // Connect udp
                                     udpClient.Connect(ipHostInfo.AddressList[0], 3075);
@@ -193,12 +193,16 @@ namespace Engine
                             m_State = EQoSState.Error;
                         }
                     }
+                    else
+                    {
+                        // A refusal from the master server fails like the errors caught below.
+                        response.EnsureSuccessStatusCode();
+                    }
                 }
                 catch
                 {
-                    // Any failure lands here, including a malformed payload or a null Servers
-                    // list. A non-success HTTP status gets no message and leaves the state
-                    // InProgress.
+                    // Any failure lands here, including a non-success HTTP status, a malformed
+                    // payload or a null Servers list.
                     Program.LogMessage(Program.ELogLevel.Release, ConsoleColor.Red,
                     $"FATAL ERROR: Could not communicate with master server. Please check port TCP 80, TCP 443 and UDP 3075 are open outbound.");
                     Program.LogMessage(Program.ELogLevel.Release, ConsoleColor.Red, $"Press any key to exit...");

@@ -1,7 +1,8 @@
 // Stand-in for the master server, which is not rebuilt here: on loopback it answers the calls the
 // relay makes (QOS, NATCheck, Relay) and echoes the QoS pings on UDP port 3075.
-// Usage: MasterServer [address, default http://127.0.0.1:9000/] [lowest relay_version accepted, default 1] [silent]
-// With "silent" it takes the QoS pings and never answers them.
+// Usage: MasterServer [address, default http://127.0.0.1:9000/] [lowest relay_version accepted, default 1] [silent|noqos]
+// With "silent" it takes the QoS pings and never answers them; with "noqos" it answers the QoS
+// list request with 503 Service Unavailable.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -16,6 +17,7 @@ namespace MasterServer
             string address = args.Length > 0 ? args[0] : "http://127.0.0.1:9000/";
             int minRelayVersion = args.Length > 1 ? int.Parse(args[1]) : 1;
             bool bSilentQoS = args.Length > 2 && args[2] == "silent";
+            bool bNoQoS = args.Length > 2 && args[2] == "noqos";
 
             // QoS echo: 7 bytes in, the same 7 back with the first two set to 0x00.
             foreach (var loopback in new[] { IPAddress.Loopback, IPAddress.IPv6Loopback })
@@ -59,7 +61,10 @@ namespace MasterServer
                 switch (request.HttpMethod + " " + request.Url!.Segments.Last())
                 {
                     case "GET QOS":
-                        answer = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "qos.json"));
+                        if (bNoQoS)
+                            context.Response.StatusCode = (int)HttpStatusCode.ServiceUnavailable;
+                        else
+                            answer = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "qos.json"));
                         break;
 
                     case "POST NATCheck":

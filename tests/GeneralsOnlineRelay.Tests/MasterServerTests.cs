@@ -49,12 +49,14 @@ namespace GeneralsOnlineRelay.Tests
             Assert.Equal((int)Enum.Parse<Engine.EQoSRegions>(regionID), body.GetProperty("region").GetInt32());
         }
 
-        [Fact]
-        public void RefusedRegistrationTellsTheUserAndEnds()
+        [Theory]
+        [InlineData(9103, 5313, "2", "Could not register relay - your executable is out of date")]
+        [InlineData(9107, 5317, "1 noqos", "FATAL ERROR: Could not communicate with master server")]
+        public void RefusalFromTheMasterServerTellsTheUserAndEnds(int masterPort, int relayPort, string masterArgs, string message)
         {
-            using var master = ConsoleProcess.Master(9103, "2");
-            using var relay = ConsoleProcess.Relay(ConsoleProcess.ConfiguredFolder(5313), 9103);
-            relay.Expect("Could not register relay - your executable is out of date");
+            using var master = ConsoleProcess.Master(masterPort, masterArgs);
+            using var relay = ConsoleProcess.Relay(ConsoleProcess.ConfiguredFolder(relayPort), masterPort);
+            relay.Expect(message);
             relay.Expect("Press any key to exit...");
             relay.Type("x");
             Assert.True(relay.WaitForExit(10));
