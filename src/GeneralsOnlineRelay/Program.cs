@@ -137,7 +137,7 @@ namespace GeneralsOnlineRelay
                 g_RelayConfig = new RelayConfig();
                 g_RelayConfig.display_name = GetSettingEntryFromUser("Display Name", "Required - Cosmetic only", g_RelayConfig.display_name, null, null);
                 g_RelayConfig.port = GetSettingEntryFromUser("Port", "Required", g_RelayConfig.port, (ushort)1000, (ushort)65000);
-                g_RelayConfig.max_players = GetSettingEntryFromUser("Max Connections/Players", "Required", g_RelayConfig.max_players, (ushort)100, (ushort)5000);
+                g_RelayConfig.max_players = GetSettingEntryFromUser("Max Connections/Players", "Required", g_RelayConfig.max_players, (ushort)100, (ushort)4095);
                 g_RelayConfig.location = GetSettingEntryFromUser("Location Name", "Optional - Cosmetic only (enter disable to hide)", g_RelayConfig.location, null, null);
                 g_RelayConfig.flag = GetSettingEntryFromUser("Flag", "Optional - Cosmetic only  (enter disable to hide)", g_RelayConfig.flag, null, null);
 
@@ -309,11 +309,11 @@ namespace GeneralsOnlineRelay
 
             httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
 
-            // Create client, wait for success from master server
-            using var udpClient = new System.Net.Sockets.UdpClient(g_RelayConfig.port);
-
             try
             {
+                // Create client, wait for success from master server
+                using var udpClient = new System.Net.Sockets.UdpClient(g_RelayConfig.port);
+
                 var result = await httpClient.PostAsync(ServiceHelper.GetEndpoint("NATCheck"), content);
                 if (result.IsSuccessStatusCode)
                 {
@@ -533,6 +533,14 @@ namespace GeneralsOnlineRelay
                 fixed (byte* ptr = dest)
                     ENet.enet_address_get_host(&relayServer, ptr, 1024);
                 server = ENet.enet_host_create(&relayServer, g_RelayConfig.max_players, 0, 0, 0);
+                if (server == null)
+                {
+                    LogMessage(ELogLevel.Release, ConsoleColor.Red, "FATAL ERROR: Could not start the relay on UDP port {0} for {1} players.", g_RelayConfig.port, g_RelayConfig.max_players);
+                    LogMessage(ELogLevel.Release, ConsoleColor.Red, "Press any key to exit...");
+                    Console.ReadKey();
+                    g_bExitRequested = true;
+                    return;
+                }
                 ENetPeer* peer = null;
                 ENetEvent evt = new ENetEvent();
 
@@ -623,6 +631,11 @@ namespace GeneralsOnlineRelay
                                             UpdateTitle(userIDToRelayConnectionInstance.Count);
                                             RegisterRelay(false, userIDToRelayConnectionInstance.Count);
                                         }
+                                        else if (userIDToRelayConnectionInstance[sourceID].GetPeer() != peer)
+                                        {
+                                            LogMessage(ELogLevel.Debug, ConsoleColor.Gray, $"User {sourceID} belongs to another peer, dropping packet from " + peer->address);
+                                            break;
+                                        }
 
                                         LogMessage(ELogLevel.Debug, ConsoleColor.Gray, $"Got a relayed packet from {sourceID}, target user is {targetID} and the real channel is {realFinalByte}");
 
@@ -646,6 +659,10 @@ namespace GeneralsOnlineRelay
 
                                     break;
                             }
+
+                            // A received packet that was not queued to another peer is freed here.
+                            if (eventType == ENetEventType.ENET_EVENT_TYPE_RECEIVE && evt.packet != null && evt.packet->referenceCount == 0)
+                                ENet.enet_packet_destroy(evt.packet);
                         }
 
                         ENet.enet_host_flush(server);

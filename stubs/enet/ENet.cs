@@ -73,6 +73,7 @@ namespace enet
         [DllImport(Lib)] public static extern void enet_host_flush(ENetHost* host);
         [DllImport(Lib)] public static extern void enet_host_destroy(ENetHost* host);
         [DllImport(Lib)] public static extern ENetPacket* enet_packet_create(byte* data, nuint dataLength, uint flags);
+        [DllImport(Lib)] public static extern void enet_packet_destroy(ENetPacket* packet);
         [DllImport(Lib)] public static extern int enet_peer_send(ENetPeer* peer, byte channelID, ENetPacket* packet);
     }
 }

@@ -43,11 +43,11 @@ namespace GeneralsOnlineRelay.Tests
         }
 
         // A folder holding a relayconf.json, as a first start leaves it.
-        public static string ConfiguredFolder(int relayPort)
+        public static string ConfiguredFolder(int relayPort, int maxPlayers = 200)
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(dir, "relayconf.json"),
-                $"{{\"display_name\":\"Test Relay\",\"location\":\"Here\",\"flag\":\"us\",\"max_players\":200,\"port\":{relayPort}}}");
+                $"{{\"display_name\":\"Test Relay\",\"location\":\"Here\",\"flag\":\"us\",\"max_players\":{maxPlayers},\"port\":{relayPort}}}");
             return dir;
         }
 
