@@ -293,9 +293,6 @@ namespace GeneralsOnlineRelay
         {
             LogMessage(ELogLevel.Release, ConsoleColor.Yellow, "Checking server is reachable from the internet on UDP port {0}...!", g_RelayConfig.port);
 
-            string strAcceptKey = "Accept";
-            string strAcceptValue = "application/json";
-            Dictionary<string, string> headerDictionary = new Dictionary<string, string> { { strAcceptKey, strAcceptValue } };
 
 
             using HttpClient httpClient = new HttpClient();
@@ -389,9 +386,6 @@ namespace GeneralsOnlineRelay
 
             m_lastRegister = Environment.TickCount64;
 
-            string strAcceptKey = "Accept";
-            string strAcceptValue = "application/json";
-            Dictionary<string, string> headerDictionary = new Dictionary<string, string> { { strAcceptKey, strAcceptValue } };
 
 
             using HttpClient httpClient = new HttpClient();
@@ -639,13 +633,11 @@ namespace GeneralsOnlineRelay
 
                                         LogMessage(ELogLevel.Debug, ConsoleColor.Gray, $"Got a relayed packet from {sourceID}, target user is {targetID} and the real channel is {realFinalByte}");
 
-                                        int numConnToSendTo = 0;
                                         if (userIDToRelayConnectionInstance.TryGetValue(targetID, out var instance))
                                         {
                                             ENetPeer* conn = instance.GetPeer();
                                             LogMessage(ELogLevel.Debug, ConsoleColor.Gray, $"Rebroadcast packet on channel {evt.channelID} to: {conn->address} (user {targetID}");
                                             ENet.enet_peer_send(conn, evt.channelID, evt.packet);
-                                            ++numConnToSendTo;
                                         }
                                         else
                                         {
